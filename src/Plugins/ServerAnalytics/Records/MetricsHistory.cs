@@ -1,0 +1,16 @@
+using System;
+using ModuleShared;
+using SQLite;
+
+namespace AnalyticsPlugin
+{
+    public class MetricsHistory
+    {
+        [PrimaryKey]
+        public Guid Id { get; set; } = Guid.NewGuid();
+        public DateTime Timestamp { get; set; }
+        public int CPUUsagePercent { get; set; }
+        public int MemoryUsageMB { get; set; }
+        public ApplicationState State { get; set; }
+    }
+}
