@@ -47,7 +47,11 @@ namespace AnalyticsPlugin.Tests
         public async Task CountryComesFromTheGeoIPDatabase()
         {
             var host = Subscribed();
-            await (Task)typeof(PluginMain).GetMethod("SetupGeoIP", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(host.Plugin, null);
+            host.Plugin.Init(out _);
+            var reader = typeof(PluginMain).GetField("geoip_reader", BindingFlags.NonPublic | BindingFlags.Instance);
+            for (int i = 0; i < 100 && reader.GetValue(host.Plugin) == null; i++)
+                await Task.Delay(50);
+            host.Plugin.DeleteDemoData();
             host.Settings.Privacy.EnableAnalytics = true;
             Leave(host, "8.8.8.8");
             Leave(host, "9.9.9.9");

@@ -8,7 +8,6 @@ using Xunit;
 
 namespace AnalyticsPlugin.Tests
 {
-    // Does the panel's part: a fresh working directory holding the small GeoIP database, so that no start downloads it.
     class TestHost
     {
         static TestHost()
