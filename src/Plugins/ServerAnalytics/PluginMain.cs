@@ -67,8 +67,8 @@ namespace AnalyticsPlugin
         {
             if (File.Exists(GeoIPDataFile))
             {
-                var age = File.GetLastWriteTime(GeoIPDataFile);
-                if (age < DateTime.UtcNow.AddDays(-30))
+                var lastWriteTime = File.GetLastWriteTime(GeoIPDataFile);
+                if (lastWriteTime < DateTime.UtcNow.AddDays(-30))
                     File.Delete(GeoIPDataFile);
             }
 
