@@ -85,7 +85,6 @@ namespace AnalyticsPlugin
 
         private static SessionTime GenerateSessionTimes(string country, DateTime startDate, bool isWeekend)
         {
-            TimeSpan length;
             TimeSpan timeZoneOffset = GetTimeZoneOffset(country);
             DateTime sessionDate = GetLocalTime(startDate, country);  // Get local equivalent of session date
 
@@ -168,7 +167,7 @@ namespace AnalyticsPlugin
             DateTime started = localTimeStart.Subtract(timeZoneOffset);
 
             // Session length between 30 minutes and the length of the peak window
-            length = TimeSpan.FromMinutes(Random.Next(30, (peakEndHour - peakStartHour) * 60));
+            TimeSpan length = TimeSpan.FromMinutes(Random.Next(30, (peakEndHour - peakStartHour) * 60));
 
             return new SessionTime(started, length);
         }
